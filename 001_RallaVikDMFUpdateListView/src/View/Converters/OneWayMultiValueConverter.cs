@@ -1,0 +1,44 @@
+#region Usings
+
+using System;
+using System.Globalization;
+using System.Windows.Data;
+
+#endregion
+
+namespace RallaVik.DMF.UpdateListView.View.Converters
+{
+    /// <summary>
+    /// Base for multi-value converters whose bindings only flow from source to target. Subclasses
+    /// supply Convert and inherit a ConvertBack that throws.
+    /// </summary>
+    public abstract class OneWayMultiValueConverter : IMultiValueConverter
+    {
+        #region Implementation of IMultiValueConverter
+
+        /// <summary>
+		/// Converts a value. 
+		/// </summary>
+		/// <returns>
+		/// A converted value. If the method returns null, the valid null value is used.
+		/// </returns>
+		/// <param name="values">The value produced by the binding source.</param><param name="targetType">The type of the binding target property.</param><param name="parameter">The converter parameter to use.</param><param name="culture">The culture to use in the converter.</param>
+		public abstract object Convert(object[] values, Type targetType, object parameter, CultureInfo culture);
+
+		/// <summary>
+		/// Converts a value. 
+		/// </summary>
+		/// <returns>
+		/// A converted value. If the method returns null, the valid null value is used.
+		/// </returns>
+		/// <param name="value">The value that is produced by the binding target.</param><param name="targetTypes">The types to convert to.</param><param name="parameter">The converter parameter to use.</param><param name="culture">The culture to use in the converter.</param>
+		public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            // Reached only when a binding writes back to its source, as TwoWay or OneWayToSource
+            // do. Use derived converters only on OneWay bindings.
+            throw new NotImplementedException();
+        }
+
+        #endregion Implementation of IMultiValueConverter
+    }
+}
