@@ -7,14 +7,14 @@ namespace RallaVik.DMF.UpdateListView.Utilities
     internal static class CollectionUtility
     {
         /// Copies a dictionary to another, using the same value (reference) in the destination dictionary.
-        internal static void CopyDictionary<T, TU>(IDictionary<T, TU> source, IDictionary<T, TU> destination)
+        internal static void CopyDictionary<T, TU>(this IDictionary<T, TU> source, IDictionary<T, TU> destination)
         {
             // Values are shared, not copied, between the two dictionaries.
             CopyDictionary(source, destination, value => value);
         }
 
         /// Copies a dictionary to another, using a function to retrieve the value to place in the destination dictionary.
-        internal static void CopyDictionary<T, TU>(IDictionary<T, TU> source, IDictionary<T, TU> destination, Func<TU, TU> copyValueFunc)
+        internal static void CopyDictionary<T, TU>(this IDictionary<T, TU> source, IDictionary<T, TU> destination, Func<TU, TU> copyValueFunc)
         {
             foreach (var kvp in source)
             {

@@ -8,9 +8,12 @@ using RallaVik.DMF.UpdateListView.ViewModels;
 using Microsoft.SharePoint.Client;
 using Web = Microsoft.SharePoint.Client.Web;
 using List = Microsoft.SharePoint.Client.List;
+using Site = Microsoft.SharePoint.Client.Site;
 
 namespace RallaVik.DMF.UpdateListView.Utilities
 {
+    using View = Microsoft.SharePoint.Client.View;
+
     internal class UpdateViewHelper
     {
         private readonly SemaphoreSlim _updateSemaphoreSlim = new SemaphoreSlim(1, 1);

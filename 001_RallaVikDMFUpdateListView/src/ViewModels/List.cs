@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using RallaVik.DMF.SharePointApp;
 using Microsoft.SharePoint.Client;
 
 namespace RallaVik.DMF.UpdateListView.ViewModels

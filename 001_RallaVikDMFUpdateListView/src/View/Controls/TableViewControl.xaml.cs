@@ -10,6 +10,7 @@ using System.Windows.Documents;
 using RallaVik.DMF.UpdateListView.Utilities;
 using RallaVik.DMF.UpdateListView.View.Windows;
 using RallaVik.DMF.UpdateListView.ViewModels;
+using List = RallaVik.DMF.UpdateListView.ViewModels.List;
 
 namespace RallaVik.DMF.UpdateListView.View.Controls
 {

@@ -30,6 +30,16 @@ namespace RallaVik.DMF.Extensibility.Commands
         TreeItemTypes SupportedItemTypes { get; }
     }
 
+    /// <summary>
+    /// A tree command that an extension adds, and that is its own definition.
+    /// </summary>
+    [ComImport]
+    [TypeIdentifier]
+    [Guid("6C0B8F2E-4A1D-4E0B-9C57-2F3A8D5E71B4")]
+    public interface IExternalTreeCommand : IDMFTreeCommand, IExternalTreeCommandDefinition
+    {
+    }
+
     [ComImport]
     [TypeIdentifier]
     [Guid("DE853B0A-DD0B-448C-B699-F94BC10D6996")]
