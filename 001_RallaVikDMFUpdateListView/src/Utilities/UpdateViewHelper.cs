@@ -37,6 +37,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                 {
                     var site = context.Site;
                     var web = context.Web;
+                    context.Load(site, s => s.Url, s => s.RootWeb.Title);
                     var resultsForWeb = await SearchForListsAsync(context, site, web, listTitles, viewXmlConfigurations, recursiveSearch);
                     results.AddRange(resultsForWeb);
                 }
@@ -108,7 +109,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
         }
 
         /// <summary>
-        /// Loads the lists and, when recursing, the child webs in one round trip; both collections
+        /// Loads the web, its lists and, when recursing, the child webs in one round trip; each
         /// must be requested before ExecuteQueryAsync because their members are only readable
         /// afterwards.
         /// </summary>
@@ -122,8 +123,9 @@ namespace RallaVik.DMF.UpdateListView.Utilities
         {
             var results = new List<SelectableSharePointObject>();
 
+            context.Load(web, w => w.Url, w => w.Title);
             ListCollection listCollection = web.Lists;
-            context.Load(listCollection);
+            context.Load(listCollection, lists => lists.Include(l => l.Title, l => l.RootFolder.ServerRelativeUrl, l => l.Views));
             WebCollection webCollection = null;
             if (recursiveSearch)
             {
