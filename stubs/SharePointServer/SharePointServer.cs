@@ -79,6 +79,10 @@ namespace SharePointServer
                     var (status, body) = Handle(context.Request);
                     Write(context.Response, status, body);
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The listener has answered this request itself, as with a POST with no length.
+                }
                 catch (Exception ex)
                 {
                     Write(context.Response, 500, Error(ex.Message));

@@ -209,9 +209,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
                 if (webServerRelativeUrl.Equals(objServerRelativeUrl, StringComparison.OrdinalIgnoreCase))
                 {
-                    // This reads the web through siteUrl, not webUrl, so the title comes from the
-                    // site collection's root web.
-                    var web = await GetAsync<ViewModels.Web>($"{siteUrl}/_api/web?{select}");
+                    var web = await GetAsync<ViewModels.Web>($"{webUrl}/_api/web?{select}");
                     var parentSiteObject = new ViewModels.Web(siteUrl, siteTitle, webUrl, web.Title);
 
                     return parentSiteObject;

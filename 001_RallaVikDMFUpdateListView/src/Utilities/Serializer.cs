@@ -33,8 +33,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
             protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
             {
-                // OptIn is always passed to the base resolver, whatever the caller asked for.
-                return base.CreateProperties(type, MemberSerialization.OptIn);
+                return base.CreateProperties(type, memberSerialization);
             }
         }
         /// <summary>

@@ -48,8 +48,8 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             return GetServerRelativeUrlComponents(url).serverUrlComponent;
         }
         /// <summary>
-        /// For a full address only the scheme and host are kept, and that is appended to webAppUrl;
-        /// anything else is appended as it stands.
+        /// For a full address only the server-relative part is kept, and that is appended to
+        /// webAppUrl; anything else is appended as it stands.
         /// </summary>
         internal static string EnsureWebAppRelativeUrl(string webAppUrl, string url)
         {
@@ -57,7 +57,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
             if (string.IsNullOrWhiteSpace(normalisedUrl)) return string.Empty;
 
-            normalisedUrl = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? GetServerUrl(normalisedUrl) : normalisedUrl;
+            normalisedUrl = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? GetServerRelativeUrl(normalisedUrl) : normalisedUrl;
 
             return $"{webAppUrl}{normalisedUrl}";
         }

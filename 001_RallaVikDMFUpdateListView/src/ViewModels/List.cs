@@ -30,6 +30,8 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                 OnPropertyChanged(nameof(UpdateHasErrors));
                 OnPropertyChanged(nameof(HasUpdatedViews));
                 OnPropertyChanged(nameof(UpdateSuccess));
+                OnPropertyChanged(nameof(Status));
+                OnPropertyChanged(nameof(UpdateResults));
             }
         }
 
@@ -50,6 +52,8 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                 OnPropertyChanged(nameof(UpdateHasErrors));
                 OnPropertyChanged(nameof(HasUpdatedViews));
                 OnPropertyChanged(nameof(UpdateSuccess));
+                OnPropertyChanged(nameof(Status));
+                OnPropertyChanged(nameof(UpdateResults));
             }
         }
 
@@ -60,6 +64,20 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
         public bool UpdateHasErrors => !Updating && UpdateComplete && UpdateErrors.Any();
         public bool UpdateSuccess => !Updating && UpdateComplete && UpdatedViews.Any() && !UpdateErrors.Any();
         public bool HasUpdatedViews => !Updating && UpdateComplete && UpdatedViews.Any();
+
+        /// <summary>
+        /// The review table's outcome: not run, updating, updated, or errors.
+        /// </summary>
+        public string Status => Updating ? "Updating"
+            : UpdateHasErrors ? "Errors"
+            : UpdateComplete ? "Updated"
+            : "Not run";
+
+        /// <summary>
+        /// The updated views, then the errors, as text for the review table.
+        /// </summary>
+        public string UpdateResults => string.Join(Environment.NewLine,
+            UpdatedViews.Select(v => $"View \"{v}\" updated").Concat(UpdateErrors));
 
         public string SiteTitle { get; private set; }
 

@@ -316,7 +316,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                 if (!itWorked || config == null) return;
                 SetConfig(config);
                 if (State == State.SelectLists && Config.ListTitles.Any())
-                    await LoadListsAsync(false);
+                    await LoadListsTaskAsync(false);
                 AutoRun = autoRun;
             }
             catch (Exception ex)
@@ -709,6 +709,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
             if (view == null) return;
             var configName = view.ViewXmlConfigName;
             Views.Remove(view);
+            Config.Views.Remove(view.Title);
             // The XML configuration is removed only when no other view still uses it.
             if (string.IsNullOrWhiteSpace(configName) ||
                 Views.Any(v => v.ViewXmlConfigName.Equals(configName)))

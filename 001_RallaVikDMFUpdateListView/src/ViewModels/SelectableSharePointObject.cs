@@ -82,6 +82,14 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
         #region public method
 
         /// <summary>
+        /// The choosers show each item as its title and URL.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"{Title} ({FullUrl})";
+        }
+
+        /// <summary>
         /// Splits on ; , : . with empties dropped, so "team;hr" gives two terms and a null filter
         /// gives none.
         /// </summary>
