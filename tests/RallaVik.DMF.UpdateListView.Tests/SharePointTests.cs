@@ -139,6 +139,20 @@ namespace RallaVik.DMF.UpdateListView.Tests
         }
 
         [Fact]
+        public async Task LoadSites_PagesThroughTheSearch()
+        {
+            var sites = string.Join(",", Enumerable.Range(1, 1001).Select(i => $"{{\"url\":\"/sites/s{i:D4}\",\"title\":\"S{i:D4}\"}}"));
+            using (var server = new SharePointServer.SharePointServer($"{{\"sites\":[{sites}]}}", FreePort()))
+            {
+                server.Start();
+                var main = new Main();
+                main.SetConfig(new AppConfiguration { WebAppUrl = server.Url });
+                await main.LoadSitesAsync(false);
+                Assert.Equal(Enumerable.Range(1, 1001).Select(i => $"S{i:D4}"), main.Sites.Select(s => s.Title));
+            }
+        }
+
+        [Fact]
         public async Task SearchForLists_WalksWebsAndAppliesRules()
         {
             var configurations = Replace(FileLeafRef, Modified);
