@@ -1,5 +1,6 @@
 // Replacement for the SharePoint client library (stand-in; see README): the objects that the
 // program reads, each fetched from the REST endpoint of its own web.
+using System;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -34,7 +35,7 @@ namespace Microsoft.SharePoint.Client
             _url = url;
         }
 
-        internal Web(ClientRuntimeContext context, System.Func<Task<JToken>> fetch)
+        internal Web(ClientRuntimeContext context, Func<Task<JToken>> fetch)
             : base(context, fetch, "Title", "Url", "ServerRelativeUrl")
         {
         }
@@ -85,7 +86,7 @@ namespace Microsoft.SharePoint.Client
 
     public class Folder : ClientObject
     {
-        internal Folder(ClientRuntimeContext context, System.Func<Task<JToken>> fetch)
+        internal Folder(ClientRuntimeContext context, Func<Task<JToken>> fetch)
             : base(context, fetch, "ServerRelativeUrl")
         {
         }
@@ -140,7 +141,7 @@ namespace Microsoft.SharePoint.Client
 
     public class ViewCollection : ClientObjectCollection<View>
     {
-        internal ViewCollection(ClientRuntimeContext context, System.Func<Task<JToken>> fetch, List list)
+        internal ViewCollection(ClientRuntimeContext context, Func<Task<JToken>> fetch, List list)
             : base(context, fetch, data => new View(context, list))
         {
         }

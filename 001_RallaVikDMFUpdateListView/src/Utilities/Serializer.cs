@@ -30,11 +30,6 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
                 return list;
             }
-
-            protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
-            {
-                return base.CreateProperties(type, memberSerialization);
-            }
         }
         /// <summary>
         /// Success is false both when the JSON fails to parse and when it parses to null, for
