@@ -175,7 +175,13 @@ namespace RallaVik.DMF.UpdateListView.Tests
             // A loopback port that nothing listens on: opening the file searches the saved webs
             // for lists, and that search must fail fast and find nothing.
             var webAppUrl = SharePointTests.UnusedLoopbackUrl();
-            var main = new Main { WebAppUrl = webAppUrl };
+            var main = new Main();
+            main.SetConfig(new AppConfiguration
+            {
+                WebAppUrl = webAppUrl,
+                Sites = { ["/sites/finance"] = false, ["/sites/old"] = true },
+                ListTitles = { ["Drafts"] = false, ["Old"] = true }
+            });
             var view = main.AddNewView("All Documents");
             view.ExistingXml = "<FieldRef Name=\"FileLeafRef\" />";
             view.NewXml = "<FieldRef Name=\"Modified\" />";
@@ -186,9 +192,10 @@ namespace RallaVik.DMF.UpdateListView.Tests
 
             var config = await ReadConfigAsync(saved);
             Assert.Equal(webAppUrl, config.WebAppUrl);
-            Assert.True(config.Sites["/sites/hr"]);
-            Assert.True(config.Webs["/sites/hr/team"]);
-            Assert.True(config.ListTitles["Documents"]);
+            // Choices replace the earlier includes; exclusions stay.
+            Assert.Equal(new[] { ("/sites/finance", false), ("/sites/hr", true) }, config.Sites.Select(s => (s.Key, s.Value)));
+            Assert.Equal(new[] { ("/sites/hr/team", true) }, config.Webs.Select(w => (w.Key, w.Value)));
+            Assert.Equal(new[] { ("Drafts", false), ("Documents", true) }, config.ListTitles.Select(l => (l.Key, l.Value)));
 
             var reopened = new Main();
             await reopened.OpenConfigFileAsync(saved, false);
