@@ -1,10 +1,15 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using RallaVik.DMF.UpdateListView.Utilities;
 using Xunit;
 
 namespace RallaVik.DMF.UpdateListView.Tests
 {
     /// <summary>
-    /// The URL and XML rules that opening, matching and updating rest on.
+    /// The URL and XML rules that opening, matching and updating rest on, and the log that every
+    /// job writes to.
     /// </summary>
     public class RulesTests
     {
@@ -14,6 +19,8 @@ namespace RallaVik.DMF.UpdateListView.Tests
             Assert.Equal("https://host", UrlUtility.GetServerUrl("https://host/sites/a/"));
             Assert.Equal("/sites/a", UrlUtility.GetServerRelativeUrl("https://host/sites/a/"));
             Assert.Equal("/", UrlUtility.GetServerRelativeUrl("https://host"));
+            Assert.Equal("/sites/a", UrlUtility.GetServerRelativeUrl("/sites/a/"));
+            Assert.Equal(string.Empty, UrlUtility.GetServerUrl("/sites/a"));
             Assert.Equal(string.Empty, UrlUtility.GetServerUrl(null));
 
             Assert.Equal("https://host/sites/a", UrlUtility.EnsureWebAppRelativeUrl("https://host", "/sites/a/"));
@@ -43,6 +50,21 @@ namespace RallaVik.DMF.UpdateListView.Tests
             Assert.True(XmlHelper.IsValidXml("<TempRoot />"));
             Assert.False(XmlHelper.IsValidXml("<A><B></A>"));
             Assert.False(XmlHelper.IsValidXml("   "));
+        }
+
+        [Fact]
+        public async Task Log_OverlappingCallsKeepEveryLineOnce()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            // Long lines keep each write waiting on the file, so the later calls queue behind it.
+            var messages = Enumerable.Range(0, 20).Select(i => $"{id}-{i:D2}-" + new string('x', 20000)).ToList();
+            await Task.WhenAll(messages.Select(Logging.LogAsync).ToList());
+
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "RallaVik DMF", "Tracing", "UpdateListView", "Logs");
+            var logged = Directory.GetFiles(folder, "AppLog_*.txt").SelectMany(File.ReadAllLines)
+                .Where(l => l.Contains(id)).Select(l => l.Substring(l.IndexOf(id, StringComparison.Ordinal)));
+            Assert.Equal(messages, logged.OrderBy(m => m, StringComparer.Ordinal));
         }
     }
 }

@@ -62,6 +62,15 @@ namespace RallaVik.DMF.UpdateListView.Tests
             Assert.True(view.IsValid);
             Assert.True(view.UseReplaceXml);
             Assert.Equal(State.SelectSites, main.State);
+
+            // An entry with only NewXml is "set to", though its replace flag keeps its default.
+            await main.OpenConfigFileAsync(WriteFile("set.json", SortConfig.Replace(@"""ExistingXml"": ""<FieldRef Name=\""FileLeafRef\"" />"", ", string.Empty)
+                .Replace(@", ""ReplaceXml"": true", string.Empty)), false);
+            view = Assert.Single(main.Views);
+            Assert.Null(view.ExistingXml);
+            Assert.True(view.UseSetXml);
+            Assert.True(view.IsValid);
+            Assert.True(main.HasValidViews);
         }
 
         [Fact]

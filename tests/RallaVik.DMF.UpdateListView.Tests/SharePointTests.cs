@@ -83,7 +83,8 @@ namespace RallaVik.DMF.UpdateListView.Tests
         public async Task OpenFromUrl_SelectsSiteWebOrList()
         {
             var main = new Main();
-            await main.OpenFromUrlAsync(_url + "/sites/hr/", false, false);
+            await main.OpenFromUrlAsync(_url + "/sites/hr/", false, true);
+            Assert.True(main.AutoRun);
             Assert.Equal(_url, main.WebAppUrl);
             var site = Assert.IsType<Site>(Assert.Single(main.Sites));
             Assert.Equal(("HR", _url + "/sites/hr", true), (site.Title, site.FullUrl, site.Selected));
@@ -102,7 +103,9 @@ namespace RallaVik.DMF.UpdateListView.Tests
             Assert.Equal(_url + "/sites/hr/team", Assert.Single(main.Webs).FullUrl);
             Assert.Equal("HR", Assert.Single(main.Sites).Title);
 
-            await main.OpenFromUrlAsync(_url + "/sites/hr/NoSuchList", false, false);
+            // A URL that resolves to nothing starts no run, whatever the flag.
+            await main.OpenFromUrlAsync(_url + "/sites/hr/NoSuchList", false, true);
+            Assert.False(main.AutoRun);
             Assert.Empty(main.Sites);
             Assert.Empty(main.Webs);
             Assert.Empty(main.Lists);

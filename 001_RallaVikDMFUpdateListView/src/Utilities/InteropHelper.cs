@@ -72,11 +72,14 @@ namespace RallaVik.DMF.UpdateListView.Utilities
         {
             try
             {
-                // Throws if the class is not registered or has no managed assembly; the catch then
-                // returns empty.
-                var type = Type.GetTypeFromCLSID(new Guid("0BE89FA7-FA65-4a34-99D8-8CFFF87FD9F1"));
-                // get the location of the DLL
-                return new FileInfo(type.Assembly.Location).DirectoryName;
+                // The type of a registered class is the runtime's generic COM wrapper, so the DLL is
+                // read from the registration's code base. Throws if the class is not registered or
+                // has no code base; the catch then returns empty.
+                using (var server = Registry.ClassesRoot.OpenSubKey(@"CLSID\{0BE89FA7-FA65-4a34-99D8-8CFFF87FD9F1}\InprocServer32"))
+                {
+                    // get the location of the DLL
+                    return new FileInfo(new Uri((string)server.GetValue("CodeBase")).LocalPath).DirectoryName;
+                }
             }
             catch (Exception ex)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 #pragma warning disable 4014
 
@@ -53,12 +54,14 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
         private static async Task LogExceptionAsync(string exceptionMessage, string stackTrace)
         {
+            var appLogTcs = new TaskCompletionSource<object>();
             try
             {
                 // Each write waits for the previous one's completion source, which keeps lines
-                // from separate calls from interleaving in the file.
-                if (s_appLogTcs != null) await s_appLogTcs.Task;
-                s_appLogTcs = new TaskCompletionSource<object>();
+                // from separate calls from interleaving in the file. The swap is atomic, so each
+                // call waits on its own predecessor and completes only its own source.
+                var previousTcs = Interlocked.Exchange(ref s_appLogTcs, appLogTcs);
+                if (previousTcs != null) await previousTcs.Task;
                 // If the log folder or file cannot be created the message is dropped.
                 if (!EnsureLogFile(AppLogFilePath)) return;
                 using (var writer = File.AppendText(AppLogFilePath))
@@ -71,7 +74,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             {
                 // ignored
             }
-            finally { s_appLogTcs?.SetResult(null); }
+            finally { appLogTcs.SetResult(null); }
         }
 
         private static bool EnsureLogFile(string filePath)

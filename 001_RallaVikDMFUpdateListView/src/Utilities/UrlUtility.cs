@@ -22,7 +22,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             var url = originalUrl.Trim().TrimEnd(UrlSeparatorChar);
             if (url.StartsWith(UrlSeparatorStr, StringComparison.OrdinalIgnoreCase))
             {
-                return (string.Empty, UrlSeparatorStr);
+                return (string.Empty, url);
             }
 
             if (url.IndexOf(ProtocolReferenceStr, StringComparison.OrdinalIgnoreCase) < 0)

@@ -19,10 +19,10 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                 return contentElement is FrameworkContentElement fce ? fce.Parent : null;
             }
 
-            if (!(child is FrameworkElement fe)) return null;
+            if (!(child is Visual)) return null;
 
             // Use the logical parent first
-            if (fe.Parent != null) return fe.Parent;
+            if (child is FrameworkElement fe && fe.Parent != null) return fe.Parent;
 
             // Fallback to the visual tree
             return VisualTreeHelper.GetParent(child);

@@ -450,7 +450,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
         /// <summary>
         /// Sets the web app from any URL inside it and, unless told to start at the root, selects
         /// the site, web or list that URL resolves to. The parent collections are rebuilt from that
-        /// selection.
+        /// selection. AutoRun is set only once the URL has resolved to a site, web or list.
         /// </summary>
         internal async Task OpenFromUrlAsync(string url, bool startAtWebAppRoot, bool autoRun)
         {
@@ -495,6 +495,9 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                         ResetWebsAndSitesFromLists();
                         break;
                 }
+
+                // A URL that resolves to nothing selects nothing, so it never starts a run.
+                if (contextViewModel != null) AutoRun = autoRun;
             }
             catch (Exception ex)
             {

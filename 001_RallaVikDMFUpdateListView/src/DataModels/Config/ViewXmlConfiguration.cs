@@ -24,10 +24,10 @@ namespace RallaVik.DMF.UpdateListView.DataModels.Config
         }
 
         /// <summary>
-        /// Set mode follows the raw flag, so clearing it with a blank ExistingXml gives neither
-        /// mode.
+        /// Set mode is on whenever replace mode is not, so a blank ExistingXml with NewXml filled
+        /// sets NewXml outright.
         /// </summary>
-        public bool SetXml => !_replaceXml && !string.IsNullOrWhiteSpace(NewXml);
+        public bool SetXml => !ReplaceXml && !string.IsNullOrWhiteSpace(NewXml);
         public bool IsValidNewXml
         {
             get

@@ -316,8 +316,10 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 		/// <param name="e">The <see cref="NotifyCollectionChangedEventArgs"/> instance containing the event data.</param>
 		private void Collection_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			// Only the empty-state label depends on item adds and removals here.
+			// The empty-state label and both counts depend on item adds and removals.
 			OnPropertyChanged(nameof(NoItemsVisibility));
+			OnPropertyChanged(nameof(CollectionCount));
+			OnPropertyChanged(nameof(VisibleCollectionCount));
 		}
 
 		/// <summary>
@@ -403,7 +405,13 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 		{
 			// Toggles the selection. If every item is already selected, all are cleared; otherwise
 			// all are selected. With 2 of 3 selected, all 3 become selected, and a second click
-			// clears all 3. An empty collection gives setTo false, which is a no-op.
+			// clears all 3. An empty collection gives setTo false, which is a no-op, and with no
+			// collection there is nothing to toggle.
+			if (Collection == null)
+			{
+				return;
+			}
+
 			bool allSelected = !Collection.All(s => s.Selected);
 
 			SetSelected(Collection, allSelected);
@@ -417,6 +425,11 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 		private void SelectFiltered_OnClick(object sender, RoutedEventArgs e)
 		{
 			ICollection<SelectableSharePointObject> source = Collection;
+			if (source == null)
+			{
+				return;
+			}
+
 			// With no filter terms this acts as Select All. Otherwise only matching items toggle.
 			// If 4 items match and 1 is selected, all 4 become selected and the rest stay
 			// unchanged.
@@ -452,19 +465,22 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 			}
 
 			// Moves the handler from the replaced collection to the new one, so the old one stops
-			// notifying this control.
+			// notifying this control. Before the control loads, OnLoaded adds it instead, so it is
+			// added once.
 			if (e.OldValue is ObservableCollection<SelectableSharePointObject> oldCollection)
 			{
 				oldCollection.CollectionChanged -= Collection_OnCollectionChanged;
 			}
 
-			if (e.NewValue is ObservableCollection<SelectableSharePointObject> collection)
+			if (IsLoaded && e.NewValue is ObservableCollection<SelectableSharePointObject> collection)
 			{
 				collection.CollectionChanged += Collection_OnCollectionChanged;
 			}
 
-			// A new collection may differ in emptiness from the old one.
+			// A new collection may differ in emptiness and counts from the old one.
 			OnPropertyChanged(nameof(NoItemsVisibility));
+			OnPropertyChanged(nameof(CollectionCount));
+			OnPropertyChanged(nameof(VisibleCollectionCount));
 		}
 
 		/// <summary>
