@@ -22,7 +22,7 @@ namespace RallaVik.DMF.UpdateListViewApp
                     return null;
                 }
 
-                var window = application.CreateNewWindow(url, startAtWebAppRoot);
+                var window = application.CreateNewWindow(defaultConfigFilePath, url, startAtWebAppRoot);
                 SetChildWindowStartupLocation(window);
                 window.Show();
 
@@ -178,7 +178,9 @@ namespace RallaVik.DMF.UpdateListViewApp
             }
             catch
             {
-                // ignore
+                // With no window, no close would ever shut the app down, so it ends here with a
+                // failure code instead of running on unseen.
+                Shutdown(1);
             }
         }
 
