@@ -195,9 +195,9 @@ namespace RallaVik.DMF.UpdateListViewExtension
                     UseShellExecute = false
                 };
 
-                // The process is started without waiting for it to finish; any failure is logged,
-                // never thrown to the host.
-                Process.Start(startInf);
+                // The process is started without waiting for it to finish, and its handle is released
+                // at once; any failure is logged, never thrown to the host.
+                Process.Start(startInf)?.Dispose();
             }
             catch (Exception ex)
             {
