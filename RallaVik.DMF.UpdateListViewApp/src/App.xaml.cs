@@ -62,14 +62,14 @@ namespace RallaVik.DMF.UpdateListViewApp
             // The first window still open acts as owner for later windows. The child is already in
             // the list from CreateNewWindow, so when it is the only window it matches itself and
             // gets no owner.
-            var dialogWindow = _openedWindows.FirstOrDefault();
-            if (dialogWindow == null || childWindow == dialogWindow)
+            var ownerWindow = _openedWindows.FirstOrDefault();
+            if (ownerWindow == null || childWindow == ownerWindow)
             {
                 return;
             }
 
             childWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            childWindow.Owner = dialogWindow;
+            childWindow.Owner = ownerWindow;
         }
 
         private static (string url, bool startAtWebAppRoot) GetInitialUrlFromArgs(IReadOnlyList<string> args)

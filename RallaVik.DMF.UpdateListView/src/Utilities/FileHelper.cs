@@ -41,7 +41,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             }
         }
 
-        internal static async Task OpenFileByLineAsync(string filePath, Action<string> lineReadFuncAsync)
+        internal static async Task OpenFileByLineAsync(string filePath, Action<string> lineReadAction)
         {
             if (!File.Exists(filePath) || !IsFile(filePath)) return;
             using (var reader = new StreamReader(filePath))
@@ -52,7 +52,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                     if (currentLine == null) break;
                     // Invoked synchronously for each line in file order; the callback is not
                     // awaited.
-                    lineReadFuncAsync(currentLine);
+                    lineReadAction(currentLine);
                 }
             }
         }

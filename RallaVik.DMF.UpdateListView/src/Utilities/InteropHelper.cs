@@ -36,7 +36,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             // if the registry returned empty or invalid data,
             // it may be that we are running in AnyCPU in VS debug (i.e. 64-bit VS),
             // or there is a registry issue. In this case, use the location of the registered COM object.
-            return GetInstalLocationFromRegisteredComObject();
+            return GetInstallLocationFromRegisteredComObject();
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
             return string.Empty;
         }
 
-        private static string GetInstalLocationFromRegisteredComObject()
+        private static string GetInstallLocationFromRegisteredComObject()
         {
             try
             {

@@ -135,7 +135,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                 {"SiteTitle", SiteTitle},
                 {"SiteUrl", SiteServerRelativeUrl},
                 {"WebTitle", WebTitle},
-                {"WebUrl", WebUrlServerRelativeUrl},
+                {"WebUrl", WebServerRelativeUrl},
                 {"ListTitle", Title},
                 {"Url", ServerRelativeUrl},
                 {"Selected", Selected ? "1" : "0"},

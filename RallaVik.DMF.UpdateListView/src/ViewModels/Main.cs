@@ -543,7 +543,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
                 ClearLists();
                 ClearWebs();
                 ClearSites();
-                await FileHelper.OpenFileByLineAsync(filePath, LineReadFuncAsync);
+                await FileHelper.OpenFileByLineAsync(filePath, AddListFromCsvLine);
                 ResetWebsAndSitesFromLists();
                 AutoRun = autoRun;
             }
@@ -563,7 +563,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
         /// Runs once per line. A line that fails to parse is logged and skipped, so one bad row
         /// doesn't stop the import. A null result, such as from the header, is ignored.
         /// </summary>
-        private void LineReadFuncAsync(string line)
+        private void AddListFromCsvLine(string line)
         {
             try
             {

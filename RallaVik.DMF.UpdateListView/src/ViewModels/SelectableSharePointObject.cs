@@ -39,7 +39,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
             }
         }
 
-        public string WebUrlServerRelativeUrl { get; private set; }
+        public string WebServerRelativeUrl { get; private set; }
 
         public string WebUrl
         {
@@ -47,9 +47,9 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
             protected set
             {
                 _webUrl = value;
-                WebUrlServerRelativeUrl = UrlUtility.GetServerRelativeUrl(value);
+                WebServerRelativeUrl = UrlUtility.GetServerRelativeUrl(value);
                 OnPropertyChanged(nameof(WebUrl));
-                OnPropertyChanged(nameof(WebUrlServerRelativeUrl));
+                OnPropertyChanged(nameof(WebServerRelativeUrl));
             }
         }
 

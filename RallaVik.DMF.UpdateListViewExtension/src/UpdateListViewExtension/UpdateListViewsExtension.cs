@@ -189,7 +189,7 @@ namespace RallaVik.DMF.UpdateListViewExtension
                     return;
                 }
 
-                var startInf = new ProcessStartInfo(exePath)
+                var startInfo = new ProcessStartInfo(exePath)
                 {
                     Arguments = mode + " " + QuoteArgument(path),
                     UseShellExecute = false
@@ -197,7 +197,7 @@ namespace RallaVik.DMF.UpdateListViewExtension
 
                 // The process is started without waiting for it to finish, and its handle is released
                 // at once; any failure is logged, never thrown to the host.
-                Process.Start(startInf)?.Dispose();
+                Process.Start(startInfo)?.Dispose();
             }
             catch (Exception ex)
             {

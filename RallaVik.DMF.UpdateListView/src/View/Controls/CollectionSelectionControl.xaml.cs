@@ -412,9 +412,9 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 				return;
 			}
 
-			bool allSelected = !Collection.All(s => s.Selected);
+			bool selectAll = !Collection.All(s => s.Selected);
 
-			SetSelected(Collection, allSelected);
+			SetSelected(Collection, selectAll);
 		}
 
 		/// <summary>
@@ -439,9 +439,9 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 				source = filtered;
 			}
 
-			bool allSelected = !source.All(s => s.Selected);
+			bool selectAll = !source.All(s => s.Selected);
 
-			SetSelected(source, allSelected);
+			SetSelected(source, selectAll);
 		}
 
 		/// <summary>

@@ -100,20 +100,20 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
                 if (d.ShowDialog() != true)
                     return;
 
-                var fileName = d.Input;
-                if (string.IsNullOrWhiteSpace(fileName))
+                var url = d.Input;
+                if (string.IsNullOrWhiteSpace(url))
                     return;
 
                 if (!d.ToggleOptionIsChecked)
                 {
                     // The first false is the new-window choice, matching the untoggled path.
-                    await vm.OpenFromUrlAsync(fileName, false, false);
+                    await vm.OpenFromUrlAsync(url, false, false);
                     return;
                 }
 
                 // When the option is ticked, the address goes to a new window built from this one,
                 // and the current view model does not load it.
-                View.Windows.MainWindow.OpenCloneWithUrl(fileName, this, vm);
+                View.Windows.MainWindow.OpenCloneWithUrl(url, this, vm);
             }
             catch (Exception ex)
             {

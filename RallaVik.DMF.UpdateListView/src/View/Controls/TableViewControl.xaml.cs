@@ -236,7 +236,7 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
                 return (null, null);
             }
 
-            if (!(element.DataContext is SelectableSharePointObject list))
+            if (!(element.DataContext is SelectableSharePointObject item))
             {
                 return (null, null);
             }
@@ -248,20 +248,20 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
                 return (null, string.Empty);
             }
 
-            var url = GetUrlFromGridName(grid, list);
+            var url = GetUrlFromGridName(grid, item);
 
             return (main, url);
         }
 
-        private static string GetUrlFromGridName(IFrameworkInputElement grid, SelectableSharePointObject list)
+        private static string GetUrlFromGridName(IFrameworkInputElement grid, SelectableSharePointObject item)
         {
             // Names must match the x:Name of the grids in the cell templates; UrlTemplate and any
             // other name fall through to FullUrl.
             return grid.Name switch
             {
-                "SiteTemplate" => list.SiteUrl,
-                "WebTemplate" => list.WebUrl,
-                _ => list.FullUrl
+                "SiteTemplate" => item.SiteUrl,
+                "WebTemplate" => item.WebUrl,
+                _ => item.FullUrl
             };
         }
 
