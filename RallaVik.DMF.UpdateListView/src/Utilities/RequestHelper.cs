@@ -137,8 +137,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
         private static async Task<T> DeserializeJsonResponseData<T>(HttpResponseMessage response)
         {
             var responseString = await GetResponseString(response);
-            var json = JsonConvert.DeserializeObject<T>(responseString);
-            return json;
+            return JsonConvert.DeserializeObject<T>(responseString);
         }
     }
 }

@@ -22,14 +22,12 @@ namespace RallaVik.DMF.UpdateListView.Utilities
         private static async Task<T> GetAsync<T>(string requestUrl)
         {
             var root = await RequestHelper.GetAsync<RootObject<T>>(requestUrl);
-            var response = root.d;
-            return response;
+            return root.d;
         }
         private static async Task<T> PostAsync<T>(string requestUrl, string content)
         {
             var root = await RequestHelper.PostAsync<RootObject<T>>(requestUrl, content);
-            var response = root.d;
-            return response;
+            return root.d;
         }
         internal static async Task<IList<Web>> GetSitesAsync(string webAppUrl)
         {
@@ -37,12 +35,13 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
             try
             {
-                // Search returns at most rowlimit rows per request, so 500 here must match
-                // maxRowCount below or the paging loop skips or repeats rows.
+                // Search returns at most rowlimit rows per request, and the paging loop below
+                // steps by the same count, so no rows are skipped or repeated.
+                const int maxRowCount = 500;
                 var requestUrl = string.Join(string.Empty, $"{webAppUrl}/_api/search/query?",
                     $"querytext='contentclass:\"STS_Site\" Path:\"{webAppUrl}\"'",
                     "&selectproperties='Path,SiteId,Title,contentclass'",
-                    "&trimduplicates=false", "&rowlimit=500",
+                    "&trimduplicates=false", $"&rowlimit={maxRowCount}",
                     "&Properties='EnableDynamicGroups:true'",
                     "&sourceid='8413cd39-2156-4e00-b54d-11efd9abdb89'");
                 var searchData = await GetAsync<SearchResults>(requestUrl);
@@ -53,7 +52,6 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                 // 0.
                 ProcessSiteCollectionSearchData(searchData, ref sites);
 
-                const int maxRowCount = 500;
                 if (totalSites <= maxRowCount) return sites.OrderBy(s => s.Title).ToList();
 
                 // For example, 1200 total rows gives 3 batches, with requests at startRow 500 and
@@ -210,9 +208,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                 if (webServerRelativeUrl.Equals(objServerRelativeUrl, StringComparison.OrdinalIgnoreCase))
                 {
                     var web = await GetAsync<ViewModels.Web>($"{webUrl}/_api/web?{select}");
-                    var parentSiteObject = new ViewModels.Web(siteUrl, siteTitle, webUrl, web.Title);
-
-                    return parentSiteObject;
+                    return new ViewModels.Web(siteUrl, siteTitle, webUrl, web.Title);
                 }
 
                 const string listApiPath =

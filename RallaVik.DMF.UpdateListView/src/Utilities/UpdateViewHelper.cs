@@ -340,7 +340,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
                     await WaitForPause();
                     if (Stopped) return;
 
-                    await UpdateViewsAsync(context, kvp.Key, kvp.Value, viewXmlConfigurations);
+                    await UpdateViewsAsync(context, viewModel, kvp.Value, viewXmlConfigurations);
                 }
                 catch (Exception e)
                 {

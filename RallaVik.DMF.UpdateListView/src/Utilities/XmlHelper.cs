@@ -60,9 +60,7 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
                 xml = $"{startNodeStr}{xml}{endNodeStr}";
 
-                var isValid = TryLoadXml(xml, out var xmlDoc);
-
-                if (!isValid) return false;
+                if (!TryLoadXml(xml, out var xmlDoc)) return false;
 
                 // After the wrapper is removed, markup that loads but holds nothing still counts
                 // as invalid.
@@ -111,9 +109,8 @@ namespace RallaVik.DMF.UpdateListView.Utilities
 
                 xml = $"{startNodeStr}{xml}{endNodeStr}";
 
-                var isValid = TryLoadXml(xml, out var xmlDoc);
                 // RemoveEmptyEntries drops the empty pieces left where the root tags stood.
-                return isValid ? string.Join(string.Empty, xmlDoc.InnerXml.Split(new[] { startNodeStr, endNodeStr }, StringSplitOptions.RemoveEmptyEntries)) : xml;
+                return TryLoadXml(xml, out var xmlDoc) ? string.Join(string.Empty, xmlDoc.InnerXml.Split(new[] { startNodeStr, endNodeStr }, StringSplitOptions.RemoveEmptyEntries)) : xml;
             }
             catch (Exception ex)
             {

@@ -156,8 +156,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
         {
             // The private constructor builds an empty list only to read the dictionary keys, which
             // fixes the header order to match each exported row.
-            var lst = new List();
-            return string.Join(",", lst.GetExportToCsvDictionary().Keys);
+            return string.Join(",", new List().GetExportToCsvDictionary().Keys);
         }
 
 

@@ -367,9 +367,7 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
 
         internal void ExportConfig(string filePath)
         {
-            var config = CloneConfig();
-            var configAsString = config.ToString();
-            File.WriteAllText(filePath, configAsString);
+            File.WriteAllText(filePath, CloneConfig().ToString());
         }
 
         /// <summary>
@@ -1025,10 +1023,9 @@ namespace RallaVik.DMF.UpdateListView.ViewModels
             if (!explicitWebs.Any()) //Get the Sites and search each of their root webs
                 return (Sites.Where(s => s.Selected).ToList(), true);
             webs = new List<SelectableSharePointObject>();
-            var appUrl = WebAppUrl;
             foreach (var w in explicitWebs)
             {
-                var fullUrl = appUrl + w;
+                var fullUrl = WebAppUrl + w;
                 webs.Add(new Web(fullUrl, string.Empty, fullUrl, string.Empty));
             }
 

@@ -435,8 +435,7 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
 			// unchanged.
 			if (InputTextFilter.Any())
 			{
-				ICollection<SelectableSharePointObject> filtered = Collection.Where(x => x.PassesFilter(InputTextFilter)).ToList();
-				source = filtered;
+				source = Collection.Where(x => x.PassesFilter(InputTextFilter)).ToList();
 			}
 
 			bool selectAll = !source.All(s => s.Selected);

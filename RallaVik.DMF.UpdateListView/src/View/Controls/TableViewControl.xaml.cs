@@ -248,9 +248,7 @@ namespace RallaVik.DMF.UpdateListView.View.Controls
                 return (null, string.Empty);
             }
 
-            var url = GetUrlFromGridName(grid, item);
-
-            return (main, url);
+            return (main, GetUrlFromGridName(grid, item));
         }
 
         private static string GetUrlFromGridName(IFrameworkInputElement grid, SelectableSharePointObject item)

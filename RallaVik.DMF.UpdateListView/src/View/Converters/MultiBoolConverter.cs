@@ -23,7 +23,7 @@ namespace RallaVik.DMF.UpdateListView.View.Converters
 
 			foreach (object value in values)
 			{
-				if (value is bool && (bool) value)
+				if (value is bool isTrue && isTrue)
 				{
 					continue;
 				}
